@@ -137,9 +137,8 @@ namespace testOpenDistricts.DataValidation
             
             if (polygonsCleaned.Count() > 1)
             {
-                // Only the first "((" opens the first polygon. The later polygons are joined by
-                // ",(" from the loop, so the ring brackets below have to line up with this
-                // opening.
+                // "((" opens the list and the first polygon; each later polygon closes the one
+                // before with "),((" from the loop.
                 newArea.Append("MULTIPOLYGON((");
             }
             else if (polygonsCleaned.Count() == 1)
@@ -163,7 +162,7 @@ namespace testOpenDistricts.DataValidation
                 }
                 else
                 {
-                    newArea.Append(",(");
+                    newArea.Append("),((");
                 }
 
                 //polygon points
@@ -295,11 +294,9 @@ namespace testOpenDistricts.DataValidation
                         rir.irPoints = distinctCleansedirPolygon.ToList();
                         if (rir.irPoints.Count() > 3)
                         {
-                            // Here the first point is overwritten instead of inserted, so an
-                            // interior ring loses whatever point took first place after cleaning.
                             if (!rir.irPoints[0].STEquals(geogStart)) // Reset first point to orignial first point
                             {
-                                rir.irPoints[0] = geogStart;
+                                rir.irPoints.Insert(0, geogStart);
                             }
                             if (!rir.irPoints[rir.irPoints.Count - 1].STEquals(geogStart)) // Ensure to close polygon ring            
                             {
