@@ -62,6 +62,39 @@ namespace testOpenDistricts.DataValidation
             AssertPoint(-4.9987756, 9.998920494, polygons[1].polyPoints[0]);
         }
 
+        [TestMethod()]
+        public void CleanPolygonsDropsRepeatsAndRingsOfThreePointsAndKeepsEveryCornerOfAHole()
+        {
+            SqlGeography geog = SqlGeography.STGeomFromText(new SqlChars("MULTIPOLYGON(((-5 10, -1 10, -1 10, -1 14, -5 14, -5 10), (-4 11, -2 11, -2 13, -4 13, -4 11), (-4.5 10.5, -4.2 10.5, -4.5 10.8, -4.5 10.5)), ((-10 10, -9 10, -9 11, -10 10)))"), 4326);
+            List<PointReduction.polygon> polygons = PointReduction.GetPolygons(geog, 20);
+            List<SqlGeography> outer = new List<SqlGeography>(polygons[0].polyPoints);
+            outer.RemoveAt(2);
+            List<SqlGeography> hole = new List<SqlGeography>(polygons[0].irRingList[0].irPoints);
+
+            List<PointReduction.polygon> cleaned = PointReduction.CleanPolygons(polygons);
+
+            Assert.AreEqual(1, cleaned.Count);
+            Assert.AreEqual(1, cleaned[0].irRingList.Count);
+            CollectionAssert.AreEqual(outer, cleaned[0].polyPoints);
+            CollectionAssert.AreEqual(hole, cleaned[0].irRingList[0].irPoints);
+        }
+
+        [TestMethod()]
+        public void CreateNewGeomFromPolygonsCleanedKeepsEachPolygonWithItsOwnHole()
+        {
+            SqlGeography geog = SqlGeography.STGeomFromText(new SqlChars("MULTIPOLYGON(((-10 10, -9 10, -9 11, -10 11, -10 10)), ((-5 10, -1 10, -1 14, -5 14, -5 10), (-4 11, -2 11, -2 13, -4 13, -4 11)))"), 4326);
+            List<PointReduction.polygon> polygons = PointReduction.CleanPolygons(PointReduction.GetPolygons(geog, 20));
+
+            SqlGeography multiPolygon = PointReduction.CreateNewGeomFromPolygonsCleaned(polygons);
+
+            Assert.AreEqual("MultiPolygon", multiPolygon.STGeometryType().Value);
+            Assert.AreEqual(2, multiPolygon.STNumGeometries().Value);
+            Assert.AreEqual(2, multiPolygon.STGeometryN(2).NumRings().Value);
+            Assert.AreEqual(5, multiPolygon.STGeometryN(2).RingN(2).STNumPoints().Value);
+            Assert.AreEqual("Polygon", PointReduction.CreateNewGeomFromPolygonsCleaned(polygons.GetRange(1, 1)).STGeometryType().Value);
+            Assert.IsTrue(PointReduction.CreateNewGeomFromPolygonsCleaned(new List<PointReduction.polygon>()).IsNull);
+        }
+
         private static void AssertPoint(double longitude, double latitude, SqlGeography point)
         {
             Assert.AreEqual(longitude, point.Long.Value, 1e-9);
