@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlTypes;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
@@ -171,9 +172,9 @@ namespace testOpenDistricts.DataValidation
                 {
                     SqlGeography point = polyPoint;
                     if (j < poly.polyPoints.Count)
-                        newArea.Append(point.Long + " " + point.Lat + ",");
+                        newArea.Append(point.Long.Value.ToString(CultureInfo.InvariantCulture) + " " + point.Lat.Value.ToString(CultureInfo.InvariantCulture) + ",");
                     else
-                        newArea.Append(point.Long + " " + point.Lat);
+                        newArea.Append(point.Long.Value.ToString(CultureInfo.InvariantCulture) + " " + point.Lat.Value.ToString(CultureInfo.InvariantCulture));
                     j++;
                 }
                 newArea.Append(")");
@@ -188,9 +189,9 @@ namespace testOpenDistricts.DataValidation
                     {
                         SqlGeography irPoint = irPolyPoint;
                         if (l < ir.irPoints.Count)
-                            newArea.Append(irPoint.Long + " " + irPoint.Lat + ",");
+                            newArea.Append(irPoint.Long.Value.ToString(CultureInfo.InvariantCulture) + " " + irPoint.Lat.Value.ToString(CultureInfo.InvariantCulture) + ",");
                         else
-                            newArea.Append(irPoint.Long + " " + irPoint.Lat);
+                            newArea.Append(irPoint.Long.Value.ToString(CultureInfo.InvariantCulture) + " " + irPoint.Lat.Value.ToString(CultureInfo.InvariantCulture));
                         l++;
                     }
                     newArea.Append(")");
@@ -371,8 +372,8 @@ namespace testOpenDistricts.DataValidation
 
                 // The longitude is always written back negative and the latitude always positive,
                 // so the snapped point keeps its place only for shapes west of Greenwich and north
-                // of the equator. The text also goes through the current culture's number format.
-                SqlGeography truncatedPtGeog = SqlGeography.STPointFromText(new SqlChars("POINT(-" + truncatedLong + " " + truncatedLat + ")"), 4326);
+                // of the equator.
+                SqlGeography truncatedPtGeog = SqlGeography.STPointFromText(new SqlChars("POINT(-" + truncatedLong.ToString(CultureInfo.InvariantCulture) + " " + truncatedLat.ToString(CultureInfo.InvariantCulture) + ")"), 4326);
                 polyPoints.Add(truncatedPtGeog);
             }
 
