@@ -168,9 +168,8 @@ namespace testOpenDistricts.DataValidation
 
                 //polygon points
                 int j = 1;
-                foreach (SqlGeography polyPoint in poly.polyPoints)
+                foreach (SqlGeography point in poly.polyPoints)
                 {
-                    SqlGeography point = polyPoint;
                     if (j < poly.polyPoints.Count)
                         newArea.Append(point.Long.Value.ToString(CultureInfo.InvariantCulture) + " " + point.Lat.Value.ToString(CultureInfo.InvariantCulture) + ",");
                     else
@@ -185,9 +184,8 @@ namespace testOpenDistricts.DataValidation
                 {                  
                     newArea.Append(",(");
                     int l = 1;
-                    foreach (SqlGeography irPolyPoint in ir.irPoints)
+                    foreach (SqlGeography irPoint in ir.irPoints)
                     {
-                        SqlGeography irPoint = irPolyPoint;
                         if (l < ir.irPoints.Count)
                             newArea.Append(irPoint.Long.Value.ToString(CultureInfo.InvariantCulture) + " " + irPoint.Lat.Value.ToString(CultureInfo.InvariantCulture) + ",");
                         else
@@ -228,9 +226,8 @@ namespace testOpenDistricts.DataValidation
 
                 int skipCount = 0;
                 List<SqlGeography> cleansedPolygon = new List<SqlGeography>();
-                foreach (SqlGeography pp in polyp.polyPoints)
+                foreach (SqlGeography currPoint in polyp.polyPoints)
                 {
-                    SqlGeography currPoint = pp;
                     // Only a point equal to the one just before it is skipped. The first point
                     // equals prevPoint at the start, so it is never added here and the list begins
                     // at the second distinct point.
@@ -277,9 +274,8 @@ namespace testOpenDistricts.DataValidation
 
                         skipCount = 0;
                         List<SqlGeography> cleansedirPolygon = new List<SqlGeography>();
-                        foreach (SqlGeography pp in rir.irPoints)
+                        foreach (SqlGeography currPoint in rir.irPoints)
                         {
-                            SqlGeography currPoint = pp;
                             if (!currPoint.STEquals(prevPoint))
                             {
                                 cleansedirPolygon.Add(currPoint);
