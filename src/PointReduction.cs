@@ -224,7 +224,6 @@ namespace testOpenDistricts.DataValidation
                 SqlGeography geogStart = polyp.polyPoints[0];
                 SqlGeography prevPoint = geogStart;
 
-                int skipCount = 0;
                 List<SqlGeography> cleansedPolygon = new List<SqlGeography>();
                 foreach (SqlGeography currPoint in polyp.polyPoints)
                 {
@@ -237,7 +236,6 @@ namespace testOpenDistricts.DataValidation
                     }
 
                     prevPoint = currPoint;
-                    skipCount++;
                 }
 
                 //Using Distinct function to remove any duplicate points
@@ -272,7 +270,6 @@ namespace testOpenDistricts.DataValidation
                         geogStart = rir.irPoints[0];
                         prevPoint = geogStart;
 
-                        skipCount = 0;
                         List<SqlGeography> cleansedirPolygon = new List<SqlGeography>();
                         foreach (SqlGeography currPoint in rir.irPoints)
                         {
@@ -282,7 +279,6 @@ namespace testOpenDistricts.DataValidation
                             }
 
                             prevPoint = currPoint;
-                            skipCount++;
                         }
 
                         //Using Distinct function to remove any duplicate points
