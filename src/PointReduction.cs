@@ -68,10 +68,10 @@ namespace testOpenDistricts.DataValidation
             }
 
             // Copies only regionID and mapGeog into new objects before the update call.
-            List<RegionShapeForReductionDTO> regionShapesReduced = districtGeographyArrayList.ConvertAll(newList => {
+            List<RegionShapeForReductionDTO> regionShapesReduced = districtGeographyArrayList.ConvertAll(regionShape => {
                 RegionShapeForReductionDTO newRsdto = new RegionShapeForReductionDTO();
-                newRsdto.regionID = newList.regionID;
-                newRsdto.mapGeog = newList.mapGeog;
+                newRsdto.regionID = regionShape.regionID;
+                newRsdto.mapGeog = regionShape.mapGeog;
                 return newRsdto;
             });
 
